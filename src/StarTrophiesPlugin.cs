@@ -192,7 +192,7 @@ namespace StarTrophies
             var seen = new HashSet<GameObject>();
             var report = new SortedDictionary<string, string>(); // trophy → одна строка таблицы
             int levelMulCount = 0;
-            var drops = Jotunn.Managers.PrefabManager.Cache.GetPrefabs(typeof(GameObject));
+            var drops = PrefabManager.Cache.GetPrefabs(typeof(GameObject));
             if (drops != null)
                 foreach (var kvp in drops)
                     AddDropEntries(kvp.Value as GameObject, cap, ref changedEntries, seen, report, ref levelMulCount, ref changedCreatures);
@@ -278,7 +278,7 @@ namespace StarTrophies
         private static void OnVanillaPrefabsAvailable()
         {
             // The handler unsubscribes itself first, so it runs at most once per subscription.
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaPrefabsAvailable;
+            PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaPrefabsAvailable;
             // These flags are static, so a second plugin instance will not create the trophies or
             // lower the chances again.
             if (_trophiesCreated) return;
